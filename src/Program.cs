@@ -35,7 +35,7 @@ namespace IndexationShpFile
         {
             // A missing subfolder makes GetFiles throw, and Main catches it, so the remaining
             // folders are not processed.
-            DirectoryInfo di = new DirectoryInfo(shpPath + "\\ienc_a");
+            DirectoryInfo di = new DirectoryInfo(Path.Combine(shpPath, "ienc_a"));
             FileInfo[] fis = di.GetFiles();
             foreach (FileInfo fi in fis)
             {
@@ -47,7 +47,7 @@ namespace IndexationShpFile
                     CreateSbn(fi.FullName);
                 }
             }
-            di = new DirectoryInfo(shpPath + "\\ienc_l");
+            di = new DirectoryInfo(Path.Combine(shpPath, "ienc_l"));
             fis = di.GetFiles();
             foreach (FileInfo fi in fis)
             {
@@ -58,7 +58,7 @@ namespace IndexationShpFile
                 }
             }
 
-            di = new DirectoryInfo(shpPath + "\\ienc_p");
+            di = new DirectoryInfo(Path.Combine(shpPath, "ienc_p"));
             fis = di.GetFiles();
             foreach (FileInfo fi in fis)
             {
