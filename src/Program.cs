@@ -127,7 +127,8 @@ namespace IndexationShpFile
                     Assert.AreEqual(tree1.QueryFids(box2).Count(), tree2.QueryFids(box2).Count());
 
                     // For "a.sbn" this writes "a.createdsbn.txt".
-                    SbnTree.SbnToText(sbn, new StreamWriter(File.OpenWrite(Path.ChangeExtension(sbn, ".createdsbn.txt"))));
+                    using (var writer = new StreamWriter(File.Create(Path.ChangeExtension(sbn, ".createdsbn.txt"))))
+                        SbnTree.SbnToText(sbn, writer);
                 }
             }catch(Exception ex)
             {

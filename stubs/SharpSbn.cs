@@ -92,17 +92,13 @@ namespace SharpSbn
             return tree;
         }
 
-        // Disposes the writer: the caller never closes it.
         public static void SbnToText(string sbnFile, TextWriter writer)
         {
-            using (writer)
-            {
-                var tree = Load(sbnFile);
-                tree.DescribeTree(writer);
-                for (int n = 1; n < tree._nodes.Length; n++)
-                    foreach (var (id, box) in tree._nodes[n])
-                        writer.WriteLine($"node {n}: feature {id} {box}");
-            }
+            var tree = Load(sbnFile);
+            tree.DescribeTree(writer);
+            for (int n = 1; n < tree._nodes.Length; n++)
+                foreach (var (id, box) in tree._nodes[n])
+                    writer.WriteLine($"node {n}: feature {id} {box}");
         }
     }
 }

@@ -12,7 +12,7 @@ namespace IndexationShpFile.Tests
     {
         private string _dir;
 
-        // 100 areas, lines or points on a grid in each layer.
+        // 100 areas, lines or points on a grid in each layer, beside a longer old text.
         private void Run(params string[] layers)
         {
             _dir = Directory.CreateTempSubdirectory().FullName;
@@ -23,6 +23,7 @@ namespace IndexationShpFile.Tests
                 Shapefile.WriteAllFeatures(grid.Select(p => new Feature(
                     layer == "ienc_p" ? p : layer == "ienc_a" ? p.Buffer(0.3) : p.Buffer(0.3).Boundary, null)), name + ".shp");
                 File.WriteAllText(name + ".sbx_orig", "orig");
+                File.WriteAllText(name + ".createdsbn.txt", new string('#', 99999));
             }
             Assembly.Load("IndexationShpFile").EntryPoint.Invoke(null, new object[] { new[] { _dir } });
         }
@@ -38,6 +39,7 @@ namespace IndexationShpFile.Tests
             {
                 string text = File.ReadAllText(Path.ChangeExtension(shp, "createdsbn.txt"));
                 Assert.That(Enumerable.Range(1, 100).All(id => text.Contains($"feature {id} ")));
+                Assert.That(text, Does.Not.Contain("#"));
                 Assert.That(File.ReadAllText(Path.ChangeExtension(shp, "sbx")), Is.EqualTo("orig"));
             }
         }
